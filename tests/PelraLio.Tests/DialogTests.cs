@@ -35,8 +35,7 @@ namespace PelraLio.Tests
         [Fact]
         public void PaintErrorIsLoggedNotThrown()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
+            string dir = Site.NewDir();
             Program.Dir = dir;
             ThemedTip.Paint(null, new System.Drawing.Rectangle(0, 0, 10, 10), "tip", null);
             Assert.Contains("paint tip: System.", File.ReadAllText(Path.Combine(dir, "launcher.log")));

@@ -37,5 +37,38 @@ namespace PelraLio.Tests
                 Environment.SetEnvironmentVariable("K3REPORT_URL", null);
             }
         }
+    
+        [Fact]
+        public void SendReturnsTheRelaysIdOrItsRefusal()
+        {
+            using (var site = new Site())
+            {
+                string dir = Site.NewDir();
+                Program.Dir = dir;
+                File.WriteAllText(Path.Combine(dir, "3kgm.log"), "start\nlogin password=hunter2\n");
+                Environment.SetEnvironmentVariable("K3REPORT_URL", site.Url + "api/report.php?srv=yaksa");
+                try
+                {
+                    string err;
+                    string id = Report.Send("W", "player1", "ค้างที่ลั่วหยาง", out err);
+                    Assert.Matches("^W-N02-[0-9A-F]{6}$", id);
+                    string stored = File.ReadAllText(Path.Combine(site.Root, "reports", id + ".json"));
+                    Assert.Contains("player1", stored);
+                    Assert.Contains("[ซ่อนบรรทัด]", stored);
+                    Assert.DoesNotContain("hunter2", stored);
+
+                    foreach (string log in new[] { "3kgm.log", "k3tunnel.log", "launcher.log" })
+                    {
+                        File.WriteAllText(Path.Combine(dir, log), Convert.ToBase64String(Site.Random(200 * 1024, log.Length), Base64FormattingOptions.InsertLineBreaks));
+                    }
+                    Assert.Null(Report.Send("W", "player1", "", out err));
+                    Assert.Equal("รายงานใหญ่เกินไป", err);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("K3REPORT_URL", null);
+                }
+            }
+        }
     }
 }
