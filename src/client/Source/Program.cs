@@ -38,7 +38,7 @@ namespace PelraLio
         {
             try
             {
-                string text = e == null ? "" : e.ToString().Replace("\r", "").Replace("\n", " | ");
+                string text = e.ToString().Replace("\r", "").Replace("\n", " | ");
                 File.AppendAllText(Path.Combine(Dir, "launcher.log"),
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + where + ": " + text + "\r\n", Encoding.UTF8);
             }
