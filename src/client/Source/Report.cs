@@ -140,7 +140,7 @@ namespace PelraLio
             bool slow = false;
             bool harness = Environment.GetEnvironmentVariable("K3REPORT_URL") != null;
             string host = harness ? "127.0.0.1" : HOST;
-            int[] ports = { 34010, 34014, 34015, 34016 };
+            int[] ports = { Yaksa.LOGIN_PORT, 34014, 34015, 34016 };
             foreach (int port in ports)
             {
                 int l = TcpMs(host, port, harness ? 500 : 6000);
@@ -150,7 +150,7 @@ namespace PelraLio
                 {
                     sb.AppendFormat("  second try {0} ms\r\n", l2);
                 }
-                if (port == 34010)
+                if (port == Yaksa.LOGIN_PORT)
                 {
                     lp = l2;
                 }
@@ -164,13 +164,13 @@ namespace PelraLio
                 }
             }
 
-            int code;
+            int ms;
             IEnumerable<string> roots = harness ? new List<string>() : Program.SiteRoots(true);
             bool web = false;
             foreach (string root in roots)
             {
-                string rc = Web(root + "yaksa/api/status.php", out code);
-                sb.AppendFormat("web {0}: {1} in {2} ms\r\n", root.StartsWith("https") ? "https" : "http", rc, code);
+                string rc = Web(root + "yaksa/api/status.php", out ms);
+                sb.AppendFormat("web {0}: {1} in {2} ms\r\n", root.StartsWith("https") ? "https" : "http", rc, ms);
                 if (rc == "200")
                 {
                     web = true;
