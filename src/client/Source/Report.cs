@@ -410,7 +410,7 @@ namespace PelraLio
             {
                 w.BodyWidth = 330;
                 w.AddText("กำลังทดสอบการเชื่อมต่อและส่งข้อมูล...\nใช้เวลาไม่เกิน 1 นาที", Program.F(9.5f), Theme.Cream);
-                EventHandler shown = delegate
+                w.Shown += delegate
                 {
                     var t = new Thread(delegate()
                     {
@@ -438,7 +438,6 @@ namespace PelraLio
                     t.IsBackground = true;
                     t.Start();
                 };
-                w.Shown += shown;
                 w.AddButton("ซ่อน", DialogResult.Cancel, false);
                 w.ShowFor(owner);
             }
