@@ -220,8 +220,8 @@ namespace PelraLio
         {
             try
             {
-                string path = Prepare(target, Application.ExecutablePath, null);
-                return Result("RESULT ok " + path + " kind=" + Kind(target), 0);
+                string status = Prepare(target, Application.ExecutablePath, null);
+                return Result("RESULT ok " + status + " kind=" + Kind(target), 0);
             }
             catch (Exception e)
             {
