@@ -362,16 +362,16 @@ namespace PelraLio
                 if (ls.Length < 1) return null;
                 string[] h = ls[0].Split(' ');
                 if (h.Length != 3 || h[0] != "K3SEG1" || long.Parse(h[1]) != size || !string.Equals(h[2], sha ?? "", StringComparison.OrdinalIgnoreCase)) return null;
-                var L = new List<Seg>();
+                var segs = new List<Seg>();
                 for (int i = 1; i < ls.Length; i++)
                 {
                     string[] p = ls[i].Trim().Split(' ');
                     if (p.Length != 3) continue;
                     long pos = long.Parse(p[1]), end = long.Parse(p[2]);
                     if (pos < 0 || end > size || pos > end) return null;
-                    if (pos < end) L.Add(new Seg { pos = pos, end = end });
+                    if (pos < end) segs.Add(new Seg { pos = pos, end = end });
                 }
-                return L;
+                return segs;
             }
             catch { return null; }
         }
@@ -407,17 +407,17 @@ namespace PelraLio
             }
             using (var fs = new FileStream(part, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite)) { if (fs.Length != size) fs.SetLength(size); }
             if (segs.Count == 0) return;
-            var L = new object(); bool abort = false, noRange = false; Exception error = null; int max = Math.Max(8, bases.Count * 2 + 1);
+            var sync = new object(); bool abort = false, noRange = false; Exception error = null; int max = Math.Max(8, bases.Count * 2 + 1);
             int segNo = 0; string label = "ดาวน์โหลด " + Path.GetFileName(part.Substring(0, part.Length - 5)) + " (" + Math.Min(SEG_COUNT, segs.Count) + " สาย)";
-            Func<long> rem = () => { long r = 0; lock (L) foreach (var s in segs) r += s.end - s.pos; return r; };
-            Action abortAll = () => { lock (L) { abort = true; foreach (var s in segs) { try { if (s.req != null) s.req.Abort(); } catch { } } } };
+            Func<long> rem = () => { long r = 0; lock (sync) foreach (var s in segs) r += s.end - s.pos; return r; };
+            Action abortAll = () => { lock (sync) { abort = true; foreach (var s in segs) { try { if (s.req != null) s.req.Abort(); } catch { } } } };
             Action<Seg> run = (seg) =>
             {
-                int n; lock (L) n = ++segNo;
+                int n; lock (sync) n = ++segNo;
                 var buf = new byte[65536]; int tr = 0; long sinceBad = 0;
                 for (;;)
                 {
-                    lock (L)
+                    lock (sync)
                     {
                         if (abort) break;
                         if (seg.pos >= seg.end)
@@ -431,12 +431,12 @@ namespace PelraLio
                         }
                     }
                     long sf = seg.pos, se;
-                    lock (L) se = seg.end - 1;
+                    lock (sync) se = seg.end - 1;
                     int seenGen = mirrorGen;
                     try
                     {
                         var r = Req(Url(rel) + q); r.AddRange(sf, se);
-                        lock (L) { if (abort) break; seg.req = r; }
+                        lock (sync) { if (abort) break; seg.req = r; }
                         using (var resp = (HttpWebResponse)r.GetResponse())
                         {
                             if (resp.StatusCode != HttpStatusCode.PartialContent) throw new NoRangeException();
@@ -447,38 +447,38 @@ namespace PelraLio
                                 fsw.Position = sf;
                                 for (;;)
                                 {
-                                    int want; lock (L) want = (int)Math.Min(buf.Length, seg.end - seg.pos);
+                                    int want; lock (sync) want = (int)Math.Min(buf.Length, seg.end - seg.pos);
                                     if (want <= 0) break;
                                     int c = sn.Read(buf, 0, want); if (c <= 0) break;
                                     fsw.Write(buf, 0, c);
-                                    lock (L) seg.pos += c;
+                                    lock (sync) seg.pos += c;
                                     if (tr > 0) { sinceBad += c; if (sinceBad >= SEG_MIN_STEAL) { tr = 0; sinceBad = 0; Say(label); } }
                                 }
                             }
-                            lock (L) { if (seg.pos < seg.end && !abort) throw new IOException("ส่วนไฟล์ไม่ครบ"); }
+                            lock (sync) { if (seg.pos < seg.end && !abort) throw new IOException("ส่วนไฟล์ไม่ครบ"); }
                             try { r.Abort(); } catch { }
                         }
                     }
-                    catch (NoRangeException) { lock (L) { noRange = true; } abortAll(); break; }
+                    catch (NoRangeException) { lock (sync) { noRange = true; } abortAll(); break; }
                     catch (Exception ex)
                     {
-                        lock (L) if (abort) break;
-                        if (!(ex is WebException) && !(ex is IOException)) { lock (L) { if (error == null) error = ex; } abortAll(); break; }
+                        lock (sync) if (abort) break;
+                        if (!(ex is WebException) && !(ex is IOException)) { lock (sync) { if (error == null) error = ex; } abortAll(); break; }
                         tr++; sinceBad = 0;
-                        if (tr >= max) { lock (L) { if (error == null) error = ex; } abortAll(); break; }
+                        if (tr >= max) { lock (sync) { if (error == null) error = ex; } abortAll(); break; }
                         if (tr % 2 == 0) SwitchMirror(seenGen);
                         Say("การเชื่อมต่อหลุด กำลังลองใหม่ (สาย " + n + " : " + tr + "/" + (max - 1) + ")...");
-                        for (int w = 0; w < 30; w++) { lock (L) if (abort) return; Thread.Sleep(100); }
+                        for (int w = 0; w < 30; w++) { lock (sync) if (abort) return; Thread.Sleep(100); }
                     }
-                    finally { lock (L) seg.req = null; }
+                    finally { lock (sync) seg.req = null; }
                 }
             };
 
             Say(label);
             var ts = new List<Thread>();
-            foreach (var s in segs.ToArray()) { var t = new Thread(() => { try { run(s); } catch (Exception ex) { lock (L) { if (error == null) error = ex; } abortAll(); } }); t.IsBackground = true; t.Start(); ts.Add(t); }
+            foreach (var s in segs.ToArray()) { var t = new Thread(() => { try { run(s); } catch (Exception ex) { lock (sync) { if (error == null) error = ex; } abortAll(); } }); t.IsBackground = true; t.Start(); ts.Add(t); }
             var lastSave = DateTime.Now;
-            Action save = () => { var lines = new List<string>(); lock (L) foreach (var s in segs) if (s.pos < s.end) lines.Add(s.pos + " " + s.pos + " " + s.end); try { SaveSegs(segf, size, sha, lines); } catch { } };
+            Action save = () => { var lines = new List<string>(); lock (sync) foreach (var s in segs) if (s.pos < s.end) lines.Add(s.pos + " " + s.pos + " " + s.end); try { SaveSegs(segf, size, sha, lines); } catch { } };
             for (;;)
             {
                 bool a = false; foreach (var t in ts) if (t.IsAlive) { a = true; break; }
